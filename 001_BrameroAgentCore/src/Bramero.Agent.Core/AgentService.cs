@@ -85,7 +85,7 @@ public sealed class AgentService
                 await Task.Delay(pollInterval, _time, ct);
                 continue;
             }
-            catch (AgentApiException ex) when (ex.Code == AgentErrorCode.EnrollmentNotFound)
+            catch (AgentApiException ex) when (ex.Code == AgentErrorCode.UnknownEnrollment)
             {
                 WipeLocal();
                 return new ApprovalOutcome(EnrollmentState.Expired, null);
@@ -234,7 +234,7 @@ public sealed class AgentService
             await _client.HeartbeatAsync(state.DeviceId, next, _agentVersion, ct);
             Commit(_state.Load(), next.Fingerprint);
         }
-        catch (AgentApiException ex) when (ex.Code == AgentErrorCode.SignatureMismatch)
+        catch (AgentApiException ex) when (ex.Code == AgentErrorCode.InvalidSignature)
         {
             _keys.Delete(KeySlot.Next);
         }

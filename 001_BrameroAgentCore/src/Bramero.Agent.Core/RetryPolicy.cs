@@ -17,8 +17,8 @@ public static class RetryPolicy
 
     public static FailureAction Classify(AgentErrorCode code) => code switch
     {
-        AgentErrorCode.Revoked => FailureAction.WipeAndStop,
-        AgentErrorCode.BadSignature or AgentErrorCode.StaleTimestamp or AgentErrorCode.KeyChangePending
+        AgentErrorCode.DeviceRevoked => FailureAction.WipeAndStop,
+        AgentErrorCode.InvalidSignature or AgentErrorCode.StaleTimestamp or AgentErrorCode.KeyChangePending
             => FailureAction.Relink,
         AgentErrorCode.RateLimited => FailureAction.WaitRateLimit,
         AgentErrorCode.Transport or AgentErrorCode.Timeout or AgentErrorCode.ServerError

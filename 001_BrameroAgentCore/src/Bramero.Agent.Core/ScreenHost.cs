@@ -196,7 +196,7 @@ public sealed class ScreenShareService
                 var exit = await run.Exited;
                 await Bye(s.SessionId, exit == 0 || _userStopped ? "stopped_by_user" : "capture_failed", ct);
                 _log.Info($"screen: transmisión terminada (salida {exit})");
-                return exit == 0 || _userStopped ? ShareOutcome.StoppedByTechnician : ShareOutcome.CaptureFailed;
+                return exit == 0 || _userStopped ? ShareOutcome.StoppedByTechnician : ShareOutcome.Failed;
             }
 
             // No se llegó a contestar: el host se detiene y el servidor cierra la sesión con causa propia.
@@ -206,7 +206,7 @@ public sealed class ScreenShareService
                 ? "declined_by_user" : "capture_failed";
             _log.Info($"screen: sin respuesta (salida {code}) → {reason}");
             await Bye(s.SessionId, reason, ct);
-            return reason == "declined_by_user" ? ShareOutcome.Declined : ShareOutcome.CaptureFailed;
+            return reason == "declined_by_user" ? ShareOutcome.Declined : ShareOutcome.Failed;
         }
         catch (OperationCanceledException)
         {

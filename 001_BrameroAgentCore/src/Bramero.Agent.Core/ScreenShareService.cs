@@ -2,16 +2,6 @@ using Bramero.Agent.Client;
 
 namespace Bramero.Agent.Core;
 
-/// <summary>
-/// Canal de señalización del agente. Se firma como el dispositivo.
-/// </summary>
-public interface IScreenSignaling
-{
-    Task<IReadOnlyList<ScreenSession>> SessionsAsync(CancellationToken ct);
-    Task<IReadOnlyList<ScreenSignal>> PollAsync(string sessionId, long after, CancellationToken ct);
-    Task SendAsync(string sessionId, string kind, IReadOnlyDictionary<string, string> payload, CancellationToken ct);
-}
-
 public sealed class SignedScreenSignaling : IScreenSignaling
 {
     private readonly BrameroAgentClient _http;

@@ -22,6 +22,11 @@ public static class AgentErrorCodes
         "not_found" => AgentErrorCode.NotFound,
         "rate_limited" => AgentErrorCode.RateLimited,
         "server_error" => AgentErrorCode.ServerError,
+        "key_change_pending" => AgentErrorCode.KeyChangePending,
+        "download_failed" => AgentErrorCode.DownloadFailed,
+        "no_such_version" => AgentErrorCode.NoSuchVersion,
+        "service_unavailable" => AgentErrorCode.ServiceUnavailable,
+        "session_closed" => AgentErrorCode.SessionClosed,
         _ => AgentErrorCode.Unknown,
     };
 }
@@ -29,6 +34,14 @@ public static class AgentErrorCodes
 /// <summary>A failed response from the agent endpoint. <c>Code</c> is the machine code (may be unknown).</summary>
 public sealed class AgentApiException : Exception
 {
+    public AgentApiException(AgentErrorCode code, int httpStatus, string? action)
+        : base($"{action ?? "agent"}: {code} (HTTP {httpStatus})")
+    {
+        Code = code;
+        HttpStatus = httpStatus;
+        Action = action;
+    }
+
     /// <summary>The machine code the server returned.</summary>
     public AgentErrorCode Code { get; }
     /// <summary>The HTTP status code of the failed response.</summary>

@@ -7,4 +7,5 @@ public enum AgentErrorCode
 {
     Unknown, InvalidRequest, InvalidOrExpiredCode, InvalidSignature, StaleTimestamp, ReplayedNonce,
     UnknownDevice, DeviceRevoked, UnknownEnrollment, NotFound, RateLimited, ServerError, Transport,
+    KeyChangePending, Timeout, DownloadFailed, NoSuchVersion, ServiceUnavailable, SessionClosed,
 }
