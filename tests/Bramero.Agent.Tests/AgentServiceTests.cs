@@ -4,7 +4,8 @@ using Bramero.Agent.Protocol;
 
 namespace Bramero.Agent.Tests;
 
-public sealed class AgentServiceTests(StubServer stub) : IClassFixture<StubServer>
+[Collection("stub")]
+public sealed class AgentServiceTests(StubServer stub)
 {
     private static readonly TimeSpan Poll = TimeSpan.FromMilliseconds(50);
 

@@ -10,8 +10,11 @@ using Microsoft.AspNetCore.Builder;
 
 namespace Bramero.Agent.Tests;
 
-/// <summary>The server stand-in on a free loopback port of this test process; its certificate is trusted
-/// through this user's .NET root store while it runs.</summary>
+/// <summary>The server stand-in on a free loopback port of this test process, one for all the tests that use it;
+/// its certificate is trusted through this user's .NET root store while it runs.</summary>
+[CollectionDefinition("stub")]
+public sealed class StubCollection : ICollectionFixture<StubServer>;
+
 public sealed class StubServer : IDisposable
 {
     private readonly WebApplication _app;
