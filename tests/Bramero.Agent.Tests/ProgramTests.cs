@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Reflection;
 using System.Text.Json;
 using Bramero.Agent.Core;
@@ -32,8 +31,7 @@ public sealed class ProgramTests(StubServer stub)
         do
         {
             await Task.Delay(100);
-            claimed = (await stub.Http.GetFromJsonAsync<JsonElement[]>(new Uri(stub.Url, "/stub/enrollments")))!
-                .FirstOrDefault(e => e.GetProperty("state").GetString() == "claimed"
+            claimed = (await stub.List("/stub/enrollments")).FirstOrDefault(e => e.GetProperty("state").GetString() == "claimed"
                                     && e.GetProperty("hostname").GetString() == Environment.MachineName);
         } while (claimed.ValueKind == JsonValueKind.Undefined);
         var approved = await stub.Operator($"/stub/enrollments/{claimed.GetProperty("id").GetString()}/approve");

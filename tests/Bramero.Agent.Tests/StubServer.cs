@@ -49,6 +49,9 @@ public sealed class StubServer : IDisposable
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
+    /// <summary>A GET of the stand-in's operator side.</summary>
+    public async Task<JsonElement[]> List(string path) => (await Http.GetFromJsonAsync<JsonElement[]>(new Uri(Url, path)))!;
+
     public async Task<string> Code() => (await Operator("/stub/codes")).GetProperty("code").GetString()!;
 
     /// <summary>An agent as a program joins it: the client over a real HttpClient, the file state store.</summary>

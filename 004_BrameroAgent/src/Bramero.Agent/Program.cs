@@ -28,7 +28,15 @@ var keys = new FileKeyStore(data);
 var state = new FileStateStore(Path.Combine(data, "state.json"));
 var agent = new AgentService(client, keys, state, log, version);
 using var cts = new CancellationTokenSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
+ScreenShareService? share = null;
+var streaming = false;
+// Ctrl+C durante una transmisión la corta al instante; si no, detiene el agente.
+Console.CancelKeyPress += (_, e) =>
+{
+    e.Cancel = true;
+    if (streaming) share!.StopCurrent();
+    else cts.Cancel();
+};
 
 try
 {
@@ -51,9 +59,28 @@ try
             return 0;
         case "run":
             await agent.RecoverPendingRotationAsync(cts.Token);
-            var reason = await agent.RunAsync(cts.Token);
-            Console.WriteLine($"Agente detenido: {reason}.");
-            return reason == StopReason.Cancelled ? 0 : 1;
+            using (var stopScreen = CancellationTokenSource.CreateLinkedTokenSource(cts.Token))
+            {
+                var screen = Task.CompletedTask;
+                if (Environment.GetEnvironmentVariable("BRAMERO_SCREEN_HOST") is { Length: > 0 } host)
+                {
+                    share = new ScreenShareService(new SignedScreenSignaling(client, keys, state), new ProcessScreenPipeline(host), log)
+                    {
+                        AskHost = AskOnConsoleAsync,
+                    };
+                    share.Status += Console.WriteLine;
+                    share.Streaming += (on, _) => streaming = on;
+                    screen = share.RunAsync(stopScreen.Token);
+                }
+                else log.Warn("run: sin BRAMERO_SCREEN_HOST no se comparte la pantalla");
+                var reason = await agent.RunAsync(cts.Token);
+                stopScreen.Cancel();
+                try { await screen; }
+                catch (OperationCanceledException) { }
+                catch (Exception ex) { log.Warn("screen: " + ex.Message); }
+                Console.WriteLine($"Agente detenido: {reason}.");
+                return reason == StopReason.Cancelled ? 0 : 1;
+            }
         case "rotate-key":
             Console.WriteLine($"Clave rotada. Huella nueva: {await agent.RotateAsync(cts.Token)}.");
             return 0;
@@ -89,4 +116,19 @@ catch (OperationCanceledException)
 {
     Console.Error.WriteLine("Cancelado.");
     return 1;
+}
+
+// Consentimiento en la consola: primero compartir; luego, solo lo que pida la sesión.
+static async Task<HostConsent> AskOnConsoleAsync(ScreenSession session, CancellationToken ct)
+{
+    async Task<bool> Ask(string question)
+    {
+        Console.Write(question + " (y/n) ");
+        var answer = await Task.Run(Console.ReadLine).WaitAsync(ct);
+        return answer?.Trim().ToLowerInvariant() is "y" or "s";
+    }
+    if (!await Ask("¿Compartir la pantalla?")) return new HostConsent(false, false);
+    var control = session.RemoteControl && await Ask("¿Permitir el control remoto?");
+    var clipboard = session.Clipboard && await Ask("¿Compartir el portapapeles?");
+    return new HostConsent(true, control, clipboard, session.Files && await Ask("¿Permitir el envío de archivos?"));
 }
