@@ -8,6 +8,7 @@ namespace Bramero.Agent.Tests;
 public sealed class ScreenShareTests(StubServer stub)
 {
     private const string Offer = "v=0\r\no=- 1 2 IN IP4 0.0.0.0\r\ns=-\r\nt=0 0\r\nm=video 9 UDP/TLS/RTP/SAVPF 96\r\na=mid:0\r\na=recvonly\r\n";
+    private readonly CancellationToken _limit = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
     private string _session = "";
 
     private async Task<ScreenShareService> Offered(bool share, string sdp = Offer, int monitor = 0)
@@ -30,14 +31,14 @@ public sealed class ScreenShareTests(StubServer stub)
 
     private async Task Streaming()
     {
-        while (!(await Signals()).Contains("answer ")) await Task.Delay(100);
+        while (!(await Signals()).Contains("answer ")) await Task.Delay(100, _limit);
     }
 
     [Fact]
     public async Task AcceptedOffer_SendsTheAnswer_AndATechniciansByeStopsTheStream()
     {
         var share = await Offered(true);
-        var outcome = share.CheckOnceAsync(CancellationToken.None);
+        var outcome = share.CheckOnceAsync(_limit);
         await Streaming();
         var answer = (await stub.List($"/stub/sessions/{_session}/signals"))[1].GetProperty("sdp").GetString()!;
         Assert.Contains("m=video 9 UDP/TLS/RTP/SAVPF 96", answer);
@@ -53,7 +54,7 @@ public sealed class ScreenShareTests(StubServer stub)
     {
         var share = await Offered(false);
 
-        Assert.Equal(ShareOutcome.Declined, await share.CheckOnceAsync(CancellationToken.None));
+        Assert.Equal(ShareOutcome.Declined, await share.CheckOnceAsync(_limit));
         Assert.Equal(["offer ", "bye declined_by_user"], await Signals());
     }
 
@@ -62,7 +63,7 @@ public sealed class ScreenShareTests(StubServer stub)
     {
         var share = await Offered(true, sdp: "hola");
 
-        Assert.Null(await share.CheckOnceAsync(CancellationToken.None));
+        Assert.Null(await share.CheckOnceAsync(_limit));
         Assert.Equal(["offer ", "bye unsupported"], await Signals());
     }
 
@@ -71,7 +72,7 @@ public sealed class ScreenShareTests(StubServer stub)
     {
         var share = await Offered(true, monitor: 1);
 
-        Assert.Equal(ShareOutcome.Declined, await share.CheckOnceAsync(CancellationToken.None));
+        Assert.Equal(ShareOutcome.Declined, await share.CheckOnceAsync(_limit));
         Assert.Equal(["offer ", "bye declined_by_user"], await Signals());
     }
 
@@ -79,7 +80,7 @@ public sealed class ScreenShareTests(StubServer stub)
     public async Task SessionClosedDuringTheStream_StopsIt()
     {
         var share = await Offered(true);
-        var outcome = share.CheckOnceAsync(CancellationToken.None);
+        var outcome = share.CheckOnceAsync(_limit);
         await Streaming();
 
         await stub.Operator($"/stub/sessions/{_session}/close");
