@@ -55,7 +55,7 @@ try
             return 0;
         case "register":
             await agent.RegisterAsync(Environment.MachineName, cts.Token);
-            Console.WriteLine($"Registrado. Dispositivo {state.Load().DeviceId}, huella {state.Load().Fingerprint}.");
+            Console.WriteLine($"Registrado. {Identity()}");
             return 0;
         case "run":
             await agent.RecoverPendingRotationAsync(cts.Token);
@@ -86,7 +86,7 @@ try
             return 0;
         case "status":
             Console.WriteLine(agent.IsLinked
-                ? $"Vinculado. Dispositivo {state.Load().DeviceId}, huella {state.Load().Fingerprint}."
+                ? $"Vinculado. {Identity()}"
                 : "No vinculado.");
             return 0;
         case "unlink":
@@ -116,6 +116,12 @@ catch (OperationCanceledException)
 {
     Console.Error.WriteLine("Cancelado.");
     return 1;
+}
+
+string Identity()
+{
+    var linked = state.Load();
+    return $"Dispositivo {linked.DeviceId}, huella {linked.Fingerprint}.";
 }
 
 // Consentimiento en la consola: primero compartir; luego, solo lo que pida la sesión.
