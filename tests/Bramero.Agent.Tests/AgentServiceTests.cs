@@ -39,6 +39,20 @@ public sealed class AgentServiceTests(StubServer stub)
     }
 
     [Fact]
+    public async Task Enroll_ServerUnreachable_ExpiresAtTheDeadline()
+    {
+        var agent = stub.Agent();
+        await agent.Service.EnrollAsync(await stub.Code(), "pc-9");
+        var offline = new AgentService(new BrameroAgentClient(stub.Http, new Uri("https://localhost:1")),
+                                       agent.Keys, agent.State, new RedactingLog((_, _) => { }), "1.0.0");
+
+        var outcome = await offline.WaitForApprovalAsync(Poll, TimeSpan.FromMilliseconds(300)).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(new ApprovalOutcome(EnrollmentState.Expired, null), outcome);
+        Assert.False(agent.Keys.Exists(KeySlot.Current));
+    }
+
+    [Fact]
     public async Task Enroll_WrongOrUsedCode_IsInvalidOrExpiredCode()
     {
         var agent = stub.Agent();

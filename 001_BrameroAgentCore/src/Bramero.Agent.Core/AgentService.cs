@@ -82,6 +82,11 @@ public sealed class AgentService
             catch (AgentApiException ex) when (RetryPolicy.Classify(ex.Code) == FailureAction.Backoff)
             {
                 _log.Warn($"enroll-status: {ex.Code}, reintentando");
+                if (_time.GetUtcNow() >= deadline)
+                {
+                    WipeLocal();
+                    return new ApprovalOutcome(EnrollmentState.Expired, null);
+                }
                 await Task.Delay(pollInterval, _time, ct);
                 continue;
             }
