@@ -26,7 +26,7 @@ public sealed class AgentService
 
     public bool IsLinked => _state.Load().DeviceId is not null && _keys.Exists(KeySlot.Current);
 
-    /// <summary>§4.1: generar el par de claves local; la clave privada no sale nunca de
+    /// <summary>Generar el par de claves local; la clave privada no sale nunca de
     /// este proceso. El estado solo se persiste tras la respuesta del servidor.</summary>
     public async Task<EnrollResult> EnrollAsync(string code, string hostname, CancellationToken ct = default)
     {
@@ -45,7 +45,7 @@ public sealed class AgentService
         return result;
     }
 
-    /// <summary>§4.2: registro directo sin aprobación; guarda device_id + fingerprint.</summary>
+    /// <summary>Registro directo sin aprobación; guarda device_id + fingerprint.</summary>
     public async Task RegisterAsync(string hostname, CancellationToken ct = default)
     {
         WipeLocal();
@@ -62,7 +62,7 @@ public sealed class AgentService
         _log.Info($"register: device={deviceId} fingerprint={fingerprint}");
     }
 
-    /// <summary>§4.3: polling hasta aprobación, rechazo, expiración o timeout,
+    /// <summary>Polling hasta aprobación, rechazo, expiración o timeout,
     /// con el intervalo indicado.</summary>
     public async Task<ApprovalOutcome> WaitForApprovalAsync(TimeSpan pollInterval, TimeSpan timeout,
                                                             CancellationToken ct = default)
@@ -118,7 +118,7 @@ public sealed class AgentService
         }
     }
 
-    /// <summary>§7: un ciclo de heartbeat firmado con la clave actual.</summary>
+    /// <summary>Un ciclo de heartbeat firmado con la clave actual.</summary>
     public async Task<HeartbeatResult> HeartbeatOnceAsync(CancellationToken ct = default)
     {
         var state = RequireLinked();
@@ -136,7 +136,7 @@ public sealed class AgentService
         }
     }
 
-    /// <summary>§2 cadencia + §10 retry: bucle de heartbeat hasta cancelación o
+    /// <summary>Cadencia y reintentos: bucle de heartbeat hasta cancelación o
     /// código terminal (revocado, revinculación o error fatal).</summary>
     public async Task<StopReason> RunAsync(CancellationToken ct)
     {
@@ -165,7 +165,7 @@ public sealed class AgentService
                         _log.Error($"heartbeat: {ex.Code}");
                         return StopReason.Fatal;
                     case FailureAction.WaitRateLimit:
-                        delay = RetryPolicy.RateLimitWait; // no suma al backoff (M1 §7.4)
+                        delay = RetryPolicy.RateLimitWait; // no suma al backoff
                         break;
                     default:
                         delay = RetryPolicy.Backoff(consecutiveFailures++);
@@ -180,7 +180,7 @@ public sealed class AgentService
         return StopReason.Cancelled;
     }
 
-    /// <summary>§5: rotación clave-sobre-clave. Si el servidor responde con error
+    /// <summary>Rotación clave-sobre-clave. Si el servidor responde con error
     /// tras haber podido activar la clave nueva, un heartbeat firmado con ella
     /// decide si la rotación quedó hecha; si no, la clave nueva se descarta.</summary>
     public async Task<string> RotateAsync(CancellationToken ct = default)
@@ -224,7 +224,7 @@ public sealed class AgentService
         }
     }
 
-    /// <summary>§5 crash recovery: solo corre con la clave pendiente todavía en
+    /// <summary>Recuperación tras un cierre inesperado: solo corre con la clave pendiente todavía en
     /// disco. Un heartbeat aceptado con ella la confirma como actual; un
     /// signature_mismatch indica que el servidor no la activó y se descarta.</summary>
     public async Task RecoverPendingRotationAsync(CancellationToken ct = default)

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace Bramero.Agent.Core;
 
-/// <summary>Sink de log que redacta secretos antes de entregar la línea (M1 §5.1).</summary>
+/// <summary>Sink de log que redacta secretos antes de entregar la línea.</summary>
 public sealed partial class RedactingLog : IAgentLog
 {
     private readonly Action<string, string> _sink;
