@@ -33,8 +33,8 @@ public sealed class InMemoryKeyStore : IKeyStore
 
 public sealed class InMemoryStateStore : IStateStore
 {
-    private AgentState _s = new();
-    public AgentState Load() => _s;
-    public void Save(AgentState state) => _s = state;
-    public void Delete() => _s = new AgentState();
+    private AgentState _state = new();
+    public AgentState Load() => _state;
+    public void Save(AgentState state) => _state = state;
+    public void Delete() => _state = new AgentState();
 }

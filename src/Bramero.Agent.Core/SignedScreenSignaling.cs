@@ -4,13 +4,13 @@ namespace Bramero.Agent.Core;
 
 public sealed class SignedScreenSignaling : IScreenSignaling
 {
-    private readonly BrameroAgentClient _http;
+    private readonly BrameroAgentClient _client;
     private readonly IKeyStore _keys;
     private readonly IStateStore _state;
 
     public SignedScreenSignaling(BrameroAgentClient client, IKeyStore keys, IStateStore state)
     {
-        _http = client;
+        _client = client;
         _keys = keys;
         _state = state;
     }
@@ -22,18 +22,18 @@ public sealed class SignedScreenSignaling : IScreenSignaling
     public async Task<IReadOnlyList<ScreenSession>> SessionsAsync(CancellationToken ct)
     {
         using var key = _keys.Load(KeySlot.Current);
-        return await _http.ScreenSessionsAsync(DeviceId, key, ct);
+        return await _client.ScreenSessionsAsync(DeviceId, key, ct);
     }
 
     public async Task<IReadOnlyList<ScreenSignal>> PollAsync(string sessionId, long after, CancellationToken ct)
     {
         using var key = _keys.Load(KeySlot.Current);
-        return await _http.ScreenPollAsync(DeviceId, key, sessionId, after, ct);
+        return await _client.ScreenPollAsync(DeviceId, key, sessionId, after, ct);
     }
 
     public async Task SendAsync(string sessionId, string kind, IReadOnlyDictionary<string, string> payload, CancellationToken ct)
     {
         using var key = _keys.Load(KeySlot.Current);
-        await _http.ScreenSignalAsync(DeviceId, key, sessionId, kind, payload, ct);
+        await _client.ScreenSignalAsync(DeviceId, key, sessionId, kind, payload, ct);
     }
 }

@@ -44,13 +44,13 @@ internal static class Localizer
         catch (UnauthorizedAccessException) { }
     }
 
-    public static string Translate(string key) => S.TryGetValue(key, out var v) ? v[Index] : key;
+    public static string Translate(string key) => Texts.TryGetValue(key, out var v) ? v[Index] : key;
 
     public static string TranslateFormat(string key, params object[] args) =>
         string.Format(CultureInfo.CurrentCulture, Translate(key), args);
 
     // Orden de los textos: español, inglés, alemán, francés, portugués, italiano.
-    private static readonly Dictionary<string, string[]> S = new()
+    private static readonly Dictionary<string, string[]> Texts = new()
     {
         // --- Pantalla del técnico ---
         ["techPlaceholder"] = new[]
