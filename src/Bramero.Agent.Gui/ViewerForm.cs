@@ -228,7 +228,7 @@ internal sealed class ViewerForm : Form
             if (ReferenceEquals(_active, tab)) tab.Web.Focus();
         }
         catch (ObjectDisposedException) { }
-        catch (Exception ex) when (ex is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException or DllNotFoundException or COMException or InvalidOperationException)
+        catch (Exception ex) when (ex is WebView2RuntimeNotFoundException or DllNotFoundException or COMException or InvalidOperationException)
         {
             if (MessageBox.Show(this, Localizer.Translate("webviewMissing"), "RenleRen", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                 OpenExternal("https://go.microsoft.com/fwlink/p/?LinkId=2124703");

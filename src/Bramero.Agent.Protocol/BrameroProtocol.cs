@@ -26,7 +26,7 @@ public static class BrameroProtocol
         {
             throw new ArgumentException("Ed25519 public key must be 32 bytes.", nameof(rawPublicKey));
         }
-        var hash = System.Security.Cryptography.SHA256.HashData(rawPublicKey.ToArray());
+        var hash = System.Security.Cryptography.SHA256.HashData(rawPublicKey);
         var hex = Convert.ToHexString(hash[..16]);
         return string.Join(':', Enumerable.Range(0, 8).Select(i => hex.Substring(i * 4, 4)));
     }
